@@ -1,0 +1,11 @@
+namespace SyviLix
+{
+    public class SerializableException
+    {
+        public string ExceptionAsString { get; set; }
+
+        public SerializableException()
+        {
+        }
+    }
+}
