@@ -6,7 +6,7 @@ using System.IO;
 /// Ordered journal members; each header starts a new file and every following member goes to that
 /// file until the next header.
 /// </summary>
-internal class JournaalSequence
+internal class JournaalBedverSequence
 {
 	private List<JournaalMember> jm = new List<JournaalMember>();
 

@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Globalization;
 
-namespace XML2MSS {
     /// <summary>
     /// Base for one fixed-width data-collector line. ToString gives the text form of the line,
     /// which UpdateChecksum totals so that a closing DCInputChecksum line can carry the sum.
@@ -11,6 +10,7 @@ namespace XML2MSS {
 
         public abstract byte nType { get; }
         public abstract byte nFil { get; set; }
+        public abstract byte nSortOrder { get; }
         /// <summary>
         /// Adds each code page 850 byte of this line's text to a running total. A null total starts
         /// at 0. The sum wraps modulo 2^32 instead of throwing, so long files never overflow.
@@ -140,6 +140,7 @@ namespace XML2MSS {
         /// For a shipment the store number is the sending store. In every other case it is the
         /// receiving store. The setter ignores the value.
         /// </summary>
+        public override byte nSortOrder { get { return 0; } }
         public override byte nFil {
             get {
                 if (m_bShipment) {
@@ -294,6 +295,7 @@ namespace XML2MSS {
                 return (byte)'C';
             }
         }
+        public override byte nSortOrder { get { return 0; } }
         public override byte nFil {
             get {
                 return Convert.ToByte(encUnicode.GetString(Encoding.Convert(encMSS, encUnicode, fil)), NumberFormatInfo.InvariantInfo);
@@ -411,6 +413,7 @@ namespace XML2MSS {
                 return (byte)'D';
             }
         }
+        public override byte nSortOrder { get { return 0; } }
         public override byte nFil {
             get {
                 return Convert.ToByte(encUnicode.GetString(Encoding.Convert(encMSS, encUnicode, filiaal)), NumberFormatInfo.InvariantInfo);
@@ -474,4 +477,3 @@ namespace XML2MSS {
 
     }
 
-}

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.IO;
 
-namespace XML2MSS {
     /// <summary>
     /// Ordered list of journal records written to per-store, per-register files.
     /// </summary>
@@ -250,7 +249,7 @@ namespace XML2MSS {
     /// <summary>
     /// Paid-out record 'U', 53 bytes. The two-byte kind follows the register fields.
     /// </summary>
-    internal class JournaalUitgave : JournaalMember {
+    internal class JournaalVerkoopUitgave : JournaalMember {
 
         int ju_grbrek = 0;
         int ju_bedrag = 0;
@@ -469,4 +468,3 @@ namespace XML2MSS {
         }
 
     }
-}

@@ -1,10 +1,9 @@
 using System;
 
-namespace XML2MSS {
     /// <summary>
     /// End record 'Z', 39 bytes including 24 zero pad bytes.
     /// </summary>
-    internal class JournaalEinde : JournaalMember {
+    internal class JournaalVerkoopEinde : JournaalMember {
 
         ushort je_seq = 0;
         DateTime je_eindd;
@@ -33,4 +32,3 @@ namespace XML2MSS {
 
         public override byte nPrefix { get { return (byte)'Z'; } }
     }
-}

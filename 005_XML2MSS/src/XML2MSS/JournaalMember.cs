@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 
-namespace XML2MSS {
     internal abstract class JournaalMember {
 
         #region JournaalMember
@@ -27,4 +26,3 @@ namespace XML2MSS {
         private static Int32 nSeed;
         #endregion
     }
-}

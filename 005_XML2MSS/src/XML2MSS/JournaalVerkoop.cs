@@ -1,13 +1,12 @@
 using System;
 using System.Text;
 
-namespace XML2MSS {
 
     /// <summary>
     /// Sale line record 'G', 45 bytes. PLU is a uint, the description is 20 bytes, and the price is
     /// an int in cents.
     /// </summary>
-    internal class JournaalRecord : JournaalMember {
+    internal class JournaalVerkoop : JournaalMember {
 
         uint jr_plu = 0;
         byte[] jr_oms = new byte[20];
@@ -50,8 +49,8 @@ namespace XML2MSS {
             // decimal string.
             get { return encUnicode.GetString(Encoding.Convert(encMSS, encUnicode, BitConverter.GetBytes(this.jr_plu))); }
             set {
-                Byte nCheckDigit = 0; uint nPLU = 0;
-                BarCode.PLU2MSS(value, out nCheckDigit, out nPLU);
+                Byte nCheckDigit = 0; uint nPLU = 0; byte[] abPLU = null;
+                BarCode.PLU2MSS(value, ref abPLU, ref nCheckDigit, ref nPLU);
                 this.jr_plu = nPLU;
             }
         }
@@ -132,7 +131,7 @@ namespace XML2MSS {
     /// Header record, 35 bytes. Its store and register values choose the output file in
     /// JournaalSequence.Write.
     /// </summary>
-    internal class JournaalHeader : JournaalMember {
+    internal class JournaalVerkoopHeader : JournaalMember {
 
         ushort jh_fil = 0;
         ushort jh_kassa = 0;
@@ -191,4 +190,3 @@ namespace XML2MSS {
             set { this.jh_kassa = value; }
         }
     }
-}

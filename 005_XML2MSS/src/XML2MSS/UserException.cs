@@ -1,6 +1,5 @@
 using System;
 
-namespace XML2MSS {
     /// <summary>
     /// Exception type for errors whose message is meant to be shown to the user.
     /// </summary>
@@ -17,4 +16,3 @@ namespace XML2MSS {
         }
 
     }
-}

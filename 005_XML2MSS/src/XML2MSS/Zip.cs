@@ -1,6 +1,5 @@
 using System;
 
-namespace XML2MSS {
     /// <summary>
     /// Wraps a native zip handle. The finalizer frees it, so the handle stays valid for the
     /// object's whole lifetime.
@@ -64,4 +63,3 @@ namespace XML2MSS {
         private UInt16 nHandle;
 
     }
-}
