@@ -39,7 +39,7 @@ namespace ZaldeNo
 		private System.Windows.Forms.NumericUpDown numericUpDown1;
 		private System.Windows.Forms.Label label4;
 		private static int nFoutCount;
-		private static int nFoutCountMax;
+		private static int nFoutCountMax = Int32.MaxValue;
 
 		public FormValidator()
 		{
@@ -378,9 +378,6 @@ namespace ZaldeNo
 			}
 
 			XmlTextReader r = new XmlTextReader(sXML);
-			// Without a resolver, no external references in the data file are fetched while it is
-			// read.
-			r.XmlResolver = null;
 
 			XmlValidatingReader vr = new XmlValidatingReader(r);
 			vr.ValidationType = ValidationType.Schema;
@@ -388,6 +385,9 @@ namespace ZaldeNo
 			try
 			{
 				vr.Schemas.Add(null, sXSD);
+				// Without a resolver, no external references in the data file are fetched while it is
+				// read. Set after the schema is added: set before, Mono's validating reader loads no schema.
+				r.XmlResolver = null;
 			}
 			catch (XmlSchemaException xmlse)
 			{
@@ -416,7 +416,6 @@ namespace ZaldeNo
 			// closed below.
 			if (bFoutenGevonden == false)
 			{
-				vr.XmlResolver = null;
 				try
 				{
 					// Read runs before the limit check, and one Read can raise several validation
