@@ -5,6 +5,9 @@ using System.ServiceModel;
 using LanteTor;
 using Xunit;
 
+// Mono's WCF does not open two ServiceHosts at once safely, and 001 keeps its state in statics.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 public class LanteTorTests
 {
     internal static int FreePort()
