@@ -11,6 +11,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <sys/stat.h>
+#include <utime.h>
 #include <zip.h>
 
 /* eZipError and eUnzipError of src/LorrolioDotNetZip.cs */
@@ -210,6 +211,7 @@ int Unzip(unsigned short h, int *error)
         const char *name = zip_get_name(za, (zip_uint64_t)i, 0);
         char target[4096];
         zip_file_t *zf;
+        zip_stat_t st;
         FILE *out;
         zip_int64_t n;
         if (!name || strstr(name, "..")) {
@@ -233,6 +235,10 @@ int Unzip(unsigned short h, int *error)
             fwrite(buffer, 1, (size_t)n, out);
         fclose(out);
         zip_fclose(zf);
+        if (zip_stat_index(za, (zip_uint64_t)i, 0, &st) == 0 && (st.valid & ZIP_STAT_MTIME)) {
+            struct utimbuf times = { st.mtime, st.mtime };
+            utime(target, &times);
+        }
         if (n < 0) {
             zip_discard(za);
             return *error = UNZ_ERR;
