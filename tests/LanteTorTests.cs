@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
+using System.Threading;
 using LanteTor;
 using Xunit;
 
@@ -19,11 +20,25 @@ public class LanteTorTests
         return port;
     }
 
+    /// <summary>
+    /// Mono's ServiceHost.Open leaves a TransactionScope current on its thread (and Close leaves
+    /// it completed there), so a SqlConnection opened later on that thread fails: hosts are opened
+    /// and closed on a thread of their own.
+    /// </summary>
+    internal static T OnOwnThread<T>(Func<T> f)
+    {
+        T result = default(T);
+        Thread thread = new Thread(() => result = f());
+        thread.Start();
+        thread.Join();
+        return result;
+    }
+
     [Fact]
     public void TryCallsCrossTheWireWithTheirReturnCodes()
     {
         string address = "http://127.0.0.1:" + FreePort() + "/Vault";
-        ServiceHost host = VaultStandIn.VaultService.Open(address);
+        ServiceHost host = OnOwnThread(() => VaultStandIn.VaultService.Open(address));
         ChannelFactory<IServiceVault1> factory = new ChannelFactory<IServiceVault1>(new BasicHttpBinding(), new EndpointAddress(address));
         try
         {
@@ -42,7 +57,7 @@ public class LanteTorTests
         finally
         {
             factory.Abort();
-            host.Close();
+            OnOwnThread(() => { host.Close(); return host; });
         }
     }
 }

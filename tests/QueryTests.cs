@@ -18,7 +18,7 @@ public class QueryTests : IDisposable
     public QueryTests()
     {
         string address = "http://127.0.0.1:" + LanteTorTests.FreePort() + "/Query";
-        host = QueryHost.Open(address);
+        host = LanteTorTests.OnOwnThread(() => QueryHost.Open(address));
         factory = new ChannelFactory<IQuery>(new BasicHttpBinding { MaxReceivedMessageSize = 1 << 20 }, new EndpointAddress(address));
         query = factory.CreateChannel();
     }
@@ -26,7 +26,7 @@ public class QueryTests : IDisposable
     public void Dispose()
     {
         factory.Abort();
-        host.Close();
+        LanteTorTests.OnOwnThread(() => { host.Close(); return host; });
     }
 
     private static DataSet Read(string compressed)
