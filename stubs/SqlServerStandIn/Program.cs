@@ -88,7 +88,6 @@ namespace SqlServerStandIn
         private readonly Engine engine;
         private int packetSize = 4096;
         private string database = "master";
-        private long transaction;
 
         public Session(Stream stream, Engine engine)
         {
@@ -118,9 +117,6 @@ namespace SqlServerStandIn
                     break;
                 case 0x03:
                     Send(Rpc(message));
-                    break;
-                case 0x0E:
-                    Send(TransactionManager(message));
                     break;
                 default:
                     TdsWriter done = new TdsWriter();
@@ -279,34 +275,6 @@ namespace SqlServerStandIn
             catch (SqlError e)
             {
                 w.Error(e.Message);
-                w.Done(0xFD, 0x02, 0);
-            }
-            return w;
-        }
-
-        /// <summary>
-        /// Transaction manager requests (a connection enlisting in an ambient transaction): begin,
-        /// commit and rollback answer with their ENVCHANGE. The statements themselves run at once.
-        /// </summary>
-        private TdsWriter TransactionManager(byte[] message)
-        {
-            ushort request = BitConverter.ToUInt16(message, BitConverter.ToInt32(message, 0));
-            TdsWriter w = new TdsWriter();
-            if (request == 5 || request == 7 || request == 8)
-            {
-                byte[] descriptor = BitConverter.GetBytes(request == 5 ? ++transaction : transaction);
-                w.Byte(0xE3);
-                w.UShort(11);
-                w.Byte((byte)(request == 5 ? 8 : request == 7 ? 9 : 10));
-                w.Byte((byte)(request == 5 ? 8 : 0));
-                w.Bytes(request == 5 ? descriptor : new byte[0]);
-                w.Byte((byte)(request == 5 ? 0 : 8));
-                w.Bytes(request == 5 ? new byte[0] : descriptor);
-                w.Done(0xFD, 0, 0);
-            }
-            else
-            {
-                w.Error("Transaction manager request " + request + " is not supported by the stand-in");
                 w.Done(0xFD, 0x02, 0);
             }
             return w;
