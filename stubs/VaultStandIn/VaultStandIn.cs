@@ -53,14 +53,19 @@ namespace VaultStandIn
             }
         }
 
-        // Finds the item and registers the transaction; anything but Success leaves the vault as it was.
+        private bool Used(string transactionGUID, out string returnMessage)
+        {
+            bool used = transactionGUID != null && transactionGuids.Contains(transactionGUID);
+            returnMessage = used ? "Transaction " + transactionGUID + " was already used" : null;
+            return used;
+        }
+
+        // Finds the item of a transaction not used before; anything but Success leaves the vault as it was.
         private ReturnCode Find(string transactionGUID, string barCode, VaultItemType type, out VaultItem item, out string returnMessage)
         {
-            returnMessage = null;
-            if (transactionGUID != null && transactionGuids.Contains(transactionGUID))
+            item = null;
+            if (Used(transactionGUID, out returnMessage))
             {
-                item = null;
-                returnMessage = "Transaction " + transactionGUID + " was already used";
                 return ReturnCode.FailureTransactionGuidAlreadyExists;
             }
             if (barCode == null || !items.TryGetValue(barCode, out item) || item.Type != type)
@@ -96,11 +101,9 @@ namespace VaultStandIn
         public ReturnCode TryIssue(DateTime timeStamp, TransactionOrigin transactionOrigin, string transactionGUID, string originGUID, string reference, VaultItemType type, string barCode, string clientGuid, decimal? amount, decimal? percentage, string currency, DateTime? startDate, DateTime? endDate, bool? isAllowTransfer, bool? isAllowReturn, bool? isAllowPartial, string signature, out string returnMessage, out string exceptionMessage)
         {
             exceptionMessage = null;
-            VaultItem item;
-            ReturnCode code = Find(transactionGUID, barCode, type, out item, out returnMessage);
-            if (code == ReturnCode.FailureTransactionGuidAlreadyExists)
+            if (Used(transactionGUID, out returnMessage))
             {
-                return code;
+                return ReturnCode.FailureTransactionGuidAlreadyExists;
             }
             if (barCode == null || items.ContainsKey(barCode))
             {
@@ -119,7 +122,6 @@ namespace VaultStandIn
                 IsAllowPartial = isAllowPartial, Status = VaultItemStatus.InActive
             });
             Done(transactionGUID);
-            returnMessage = null;
             return ReturnCode.Success;
         }
 
@@ -228,10 +230,8 @@ namespace VaultStandIn
         public ReturnCode TryChangeMeritPoints(DateTime timeStamp, TransactionOrigin transactionOrigin, string transactionGUID, string originGUID, string reference, string clientGuid, int meritPoints, string signature, out string returnMessage, out string exceptionMessage)
         {
             exceptionMessage = null;
-            returnMessage = null;
-            if (transactionGUID != null && transactionGuids.Contains(transactionGUID))
+            if (Used(transactionGUID, out returnMessage))
             {
-                returnMessage = "Transaction " + transactionGUID + " was already used";
                 return ReturnCode.FailureTransactionGuidAlreadyExists;
             }
             if (clientGuid == null)
