@@ -136,11 +136,11 @@ using System.Globalization;
                 }
             }
         }
+        public override byte nSortOrder { get { return 0; } }
         /// <summary>
         /// For a shipment the store number is the sending store. In every other case it is the
         /// receiving store. The setter ignores the value.
         /// </summary>
-        public override byte nSortOrder { get { return 0; } }
         public override byte nFil {
             get {
                 if (m_bShipment) {
