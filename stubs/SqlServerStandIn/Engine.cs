@@ -119,13 +119,14 @@ namespace SqlServerStandIn
             lock (db)
             {
                 List<Result> results = new List<Result>();
-                Match procedure = rxProcedure.Match(StripComments(batch));
+                List<string> statements = Split(batch);
+                Match procedure = rxProcedure.Match(string.Join(";", statements) + ";");
                 if (procedure.Success)
                 {
                     procedures[procedure.Groups[2].Value] = procedure.Groups[4].Value;
                     return results;
                 }
-                foreach (string statement in Split(batch))
+                foreach (string statement in statements)
                 {
                     results.Add(Run(statement, parameters));
                 }
@@ -242,16 +243,6 @@ namespace SqlServerStandIn
             }
             result.RowsAffected = result.Rows.Count;
             return result;
-        }
-
-        private static string StripComments(string sql)
-        {
-            StringBuilder sb = new StringBuilder();
-            foreach (string part in Split(sql))
-            {
-                sb.Append(part).Append(';');
-            }
-            return sb.ToString();
         }
 
         /// <summary>Splits a batch into statements at semicolons outside quotes, dropping comments.</summary>
