@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using Xunit;
@@ -76,5 +77,23 @@ public class FormValidatorTests : IDisposable
         string sErr = Path.Combine(sDir, "errors.txt");
         Assert.True(Validate(Data("bad.xml", "<a><b>x</b><b>y</b><b>z</b></a>"), Path.Combine(sDir, "schema.xsd"), sErr));
         Assert.Single(Array.FindAll(File.ReadAllLines(sErr), s => s == "Severity: Error"));
+    }
+
+    [Fact]
+    public void CommandLineStartsANewErrorFile()
+    {
+        string sErr = Path.Combine(sDir, "errors.txt");
+        File.WriteAllText(sErr, "old errors");
+        // Main sets up visual styles first, so it runs on a display of its own.
+        ProcessStartInfo psi = new ProcessStartInfo("xvfb-run", string.Format("-a mono \"{0}\" \"{1}\" \"{2}\" \"{3}\"",
+            tForm.Assembly.Location, Data("bad.xml", "<a><b>x</b></a>"), Path.Combine(sDir, "schema.xsd"), sErr));
+        psi.UseShellExecute = false;
+        psi.RedirectStandardOutput = true;
+        using (Process p = Process.Start(psi))
+        {
+            Assert.Equal("Errors found. See " + sErr, p.StandardOutput.ReadToEnd().Trim());
+            p.WaitForExit();
+        }
+        Assert.Equal("******** Validation Error ***********", File.ReadAllLines(sErr)[0]);
     }
 }

@@ -259,7 +259,7 @@ namespace ZaldeNo
 				// args[0] is the executable, so three file arguments are required.
 				if (args.Length < 4)
 				{
-					string sMessage = "Usage: \nApplication.ExecutablePath xmlfile xsdfile errorfile [maxfoutcount]";
+					string sMessage = "Usage: \n" + Application.ExecutablePath + " xmlfile xsdfile errorfile [maxfoutcount]";
 					MessageBox.Show (sMessage);
 					return;
 				}
@@ -285,6 +285,10 @@ namespace ZaldeNo
 					{
 						nFoutCountMax = foutcount;
 					}
+				}
+				if (File.Exists(sErr))
+				{
+					File.Delete(sErr);
 				}
 				if (ValidateFile(sXML, sXSD, sErr, false, null))
 				{
