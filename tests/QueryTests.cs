@@ -1,8 +1,10 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Globalization;
 using System.Reflection;
 using System.ServiceModel;
+using System.Threading;
 using SyviLix;
 using WcfServiceQuery;
 using Xunit;
@@ -60,9 +62,15 @@ public class QueryTests : IDisposable
     {
         string result;
         Assert.True(query.ExecuteQueryReader("POS-0007-02", "SELECT StoreId, StoreCode, StoreCurrencyId FROM ScStore WHERE StoreType IN ('P', 'W') ORDER BY StoreId", out result));
-        DataTable rows = Read(result).Tables[1];
-        Assert.Equal(2, rows.Rows.Count);
-        Assert.Equal("12", rows.Rows[1]["StoreCode"]);
+        DataSet ds = Read(result);
+        Assert.Single(ds.Tables);
+        Assert.Equal(2, ds.Tables[0].Rows.Count);
+        Assert.Equal("12", ds.Tables[0].Rows[1]["StoreCode"]);
+
+        Assert.True(query.ExecuteQueryReader("POS-0007-02", "SELECT StoreCode FROM ScStore WHERE StoreId = 1; SELECT ServerName FROM ScTerminal WHERE TerminalId = 2", out result));
+        ds = Read(result);
+        Assert.Equal("7", ds.Tables[0].Rows[0]["StoreCode"]);
+        Assert.Equal("POS-0012-01", ds.Tables[1].Rows[0]["ServerName"]);
 
         Assert.True(query.ExecuteQueryReader("POS-0007-02", "UPDATE ScStore SET StoreType = StoreType WHERE StoreId IN (1, 2)", out result));
         Assert.Equal("2", Read(result).Tables[0].Rows[0]["RowsAffected"]);
@@ -93,5 +101,22 @@ public class QueryTests : IDisposable
         Assert.Contains("<LoyaltyCampaign CampaignId=\"1\"", xml);
         Assert.DoesNotContain("Summer points", xml);
         Assert.DoesNotContain("TransactionNumber=\"43\"", xml);
+    }
+    [Fact]
+    public void DatesForTheLogAreWrittenTheSameInEveryCulture()
+    {
+        MethodInfo mi = typeof(Query).Assembly.GetType("WcfServiceQuery.MyExtensions").GetMethod("ToDBString", new[] { typeof(DateTime) });
+        CultureInfo saved = Thread.CurrentThread.CurrentCulture;
+        try
+        {
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("th-TH");
+            Assert.Equal("'2026-12-13 14:05:06.000'", mi.Invoke(null, new object[] { new DateTime(2026, 12, 13, 14, 5, 6) }));
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("fi-FI");
+            Assert.Equal("'2026-12-13 14:05:06.000'", mi.Invoke(null, new object[] { new DateTime(2026, 12, 13, 14, 5, 6) }));
+        }
+        finally
+        {
+            Thread.CurrentThread.CurrentCulture = saved;
+        }
     }
 }

@@ -32,7 +32,7 @@ namespace WcfServiceQuery
 
         public static String ToDBString(this DateTime value)
         {
-            string s = string.Format("'{0}'", EscapeCharsForDB(value.ToString("yyyy-MM-dd HH:mm:ss.fff")));
+            string s = string.Format("'{0}'", EscapeCharsForDB(value.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)));
             return s;
         }
 
@@ -44,13 +44,13 @@ namespace WcfServiceQuery
 
         public static String ToDBString(this int value)
         {
-            string s = string.Format("'{0}'", EscapeCharsForDB(value.ToString("G")));
+            string s = string.Format("'{0}'", EscapeCharsForDB(value.ToString("G", NumberFormatInfo.InvariantInfo)));
             return s;
         }
 
         public static String ToDBString(this short value)
         {
-            string s = string.Format("'{0}'", EscapeCharsForDB(value.ToString("G")));
+            string s = string.Format("'{0}'", EscapeCharsForDB(value.ToString("G", NumberFormatInfo.InvariantInfo)));
             return s;
         }
 

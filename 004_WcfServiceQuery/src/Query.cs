@@ -100,7 +100,6 @@ namespace WcfServiceQuery
                             dataTable.Columns.Add(column);
                         }
 
-                        results.Tables.Add(schemaTable);
                         results.Tables.Add(dataTable);
 
                         // Fill the data table we just created
@@ -197,7 +196,9 @@ namespace WcfServiceQuery
                     ms.Position = 0;
                     using (GZipStream zip = new GZipStream(ms, CompressionMode.Decompress))
                     {
-                        zip.Read(buffer, 0, buffer.Length);
+                        // Read may return fewer bytes than asked for; read on until the message is whole.
+                        int offset = 0, read;
+                        while (offset < buffer.Length && (read = zip.Read(buffer, offset, buffer.Length - offset)) > 0) offset += read;
                     }
 
                 }
