@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Text;
 using System.Data;
 using System.Data.SqlClient;
@@ -11,7 +12,7 @@ namespace WcfServiceQuery
 {
     public class Query : WcfServiceQuery.IQuery
     {
-        private static String _connectionString = "Data Source=(local)\\ACA;Initial Catalog=OSCdb;UID=StoreCenter;pwd=<password>";
+        private static String _connectionString = ConfigurationManager.ConnectionStrings["OSCdb"].ConnectionString;
         private static String _logPath = @"C:\OSC\WcfServiceQuery.log";
         private static String _DebugLogPath = @"C:\OSC\WcfServiceQuery.debug.log";
 
