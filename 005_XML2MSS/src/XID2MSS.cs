@@ -8,8 +8,8 @@ using System.Data.SqlClient;
 
 /// <summary>
 /// Each lookup loads its whole table from the local database on first use and keeps it in memory
-/// for the life of the process. Later calls never go back to the database, so changes made after
-/// the first load are not seen.
+/// for the life of the process. Once a load succeeds, later calls never go back to the database,
+/// so changes made after it are not seen.
 /// </summary>
 internal static class XID2MSS
 {
@@ -78,11 +78,11 @@ internal static class XID2MSS
 	private static Dictionary<string, byte> dictStoreXID2MSS;
 	public static bool StoreXID2MSS(string StoreXID, out byte nFil)
 	{
-		// The cache is assigned before its rows are read, so later calls see it as loaded even
-		// while it is still being filled.
+		// The cache is assigned only once all its rows are read, so a load that fails is tried
+		// again by the next call.
 		if(dictStoreXID2MSS == null)
 		{
-			dictStoreXID2MSS = new Dictionary<string, byte>();
+			Dictionary<string, byte> dict = new Dictionary<string, byte>();
 
 			using(SqlConnection oConnection = new SqlConnection(ConnectionString))
 			{
@@ -120,7 +120,7 @@ internal static class XID2MSS
 								byte nNr = Convert.ToByte(oReader.GetString(1), NumberFormatInfo.InvariantInfo);
 								// Keys are stored trimmed, but the lookup below does not trim its
 								// argument. Callers must pass the XID without surrounding blanks.
-								dictStoreXID2MSS.Add(oReader.GetString(0).Trim(), nNr);
+								dict.Add(oReader.GetString(0).Trim(), nNr);
 								Trace.TraceInformation(@"{0,12:C}: {1,52:C} #: {2,3:##0}", "StoreXID", oReader.GetString(0), nNr);
 							}
 							catch(FormatException)
@@ -162,6 +162,7 @@ internal static class XID2MSS
 					oConnection.Close();
 				}
 			}
+			dictStoreXID2MSS = dict;
 		}
 
 		// The cache is keyed by string, so a null XID throws ArgumentNullException instead of
@@ -180,7 +181,7 @@ internal static class XID2MSS
 	{
 		if(dictStoreXID2ISO4217 == null)
 		{
-			dictStoreXID2ISO4217 = new Dictionary<string, string>();
+			Dictionary<string, string> dict = new Dictionary<string, string>();
 
 			using(SqlConnection oConnection = new SqlConnection(ConnectionString))
 			{
@@ -220,7 +221,7 @@ internal static class XID2MSS
 							{
 								// Both the key and the currency symbol are trimmed, because
 								// fixed-width columns can carry trailing blanks.
-								dictStoreXID2ISO4217.Add(oReader.GetString(0).Trim(), oReader.GetString(1).Trim());
+								dict.Add(oReader.GetString(0).Trim(), oReader.GetString(1).Trim());
 								Trace.TraceInformation(@"{0,12:C}: {1,52:C} ¤: {2,3}", "StoreXID", oReader.GetString(0), oReader.GetString(1));
 							}
 							catch(FormatException)
@@ -257,6 +258,7 @@ internal static class XID2MSS
 					oConnection.Close();
 				}
 			}
+			dictStoreXID2ISO4217 = dict;
 		}
 
 		return dictStoreXID2ISO4217.TryGetValue(StoreXID, out sISO4217);
@@ -273,7 +275,7 @@ internal static class XID2MSS
 	{
 		if(dictTerminalXID2MSS == null)
 		{
-			dictTerminalXID2MSS = new Dictionary<string, byte>();
+			Dictionary<string, byte> dict = new Dictionary<string, byte>();
 
 			using(SqlConnection oConnection = new SqlConnection(ConnectionString))
 			{
@@ -305,7 +307,7 @@ internal static class XID2MSS
 							{
 								// A till number must fit in 0 to 255.
 								byte nNr = Convert.ToByte(oReader.GetString(1), NumberFormatInfo.InvariantInfo);
-								dictTerminalXID2MSS.Add(oReader.GetString(0).Trim(), nNr);
+								dict.Add(oReader.GetString(0).Trim(), nNr);
 								Trace.TraceInformation(@"{0,12:C}: {1,52:C} #: {2,2:#0}", "TerminalXID", oReader.GetString(0), nNr);
 							}
 							catch(FormatException)
@@ -342,6 +344,7 @@ internal static class XID2MSS
 					oConnection.Close();
 				}
 			}
+			dictTerminalXID2MSS = dict;
 		}
 
 		return dictTerminalXID2MSS.TryGetValue(TerminalXID, out nKassa);
@@ -354,7 +357,7 @@ internal static class XID2MSS
 	{
 		if(dictEmployeeXID2MSS == null)
 		{
-			dictEmployeeXID2MSS = new Dictionary<string, ushort>();
+			Dictionary<string, ushort> dict = new Dictionary<string, ushort>();
 
 			using(SqlConnection oConnection = new SqlConnection(ConnectionString))
 			{
@@ -388,7 +391,7 @@ internal static class XID2MSS
 								// A staff number must parse as 0 to 65535. A non-numeric LogName
 								// is skipped as unsupported.
 								ushort nNr = Convert.ToUInt16(oReader.GetString(1), NumberFormatInfo.InvariantInfo);
-								dictEmployeeXID2MSS.Add(oReader.GetString(0).Trim(), nNr);
+								dict.Add(oReader.GetString(0).Trim(), nNr);
 								Trace.TraceInformation(@"{0,12:C}: {1,52:C} #: {2,3:##0}", "EmployeeXID", oReader.GetString(0), nNr);
 							}
 							catch(FormatException)
@@ -425,6 +428,7 @@ internal static class XID2MSS
 					oConnection.Close();
 				}
 			}
+			dictEmployeeXID2MSS = dict;
 		}
 
 		return dictEmployeeXID2MSS.TryGetValue(EmployeeXID, out nVerk);
@@ -437,7 +441,7 @@ internal static class XID2MSS
 	{
 		if(dictTenderXID2MSS == null)
 		{
-			dictTenderXID2MSS = new Dictionary<string, ushort>();
+			Dictionary<string, ushort> dict = new Dictionary<string, ushort>();
 
 			using(SqlConnection oConnection = new SqlConnection(ConnectionString))
 			{
@@ -472,7 +476,7 @@ internal static class XID2MSS
 								// For example, "03/12" becomes 3 << 8 | 12, which is 0x030C or
 								// 780.
 								ushort nTypeNr = (ushort)((nTenderType << 8) | nTenderNr);
-								dictTenderXID2MSS.Add(oReader.GetString(0).Trim(), nTypeNr);
+								dict.Add(oReader.GetString(0).Trim(), nTypeNr);
 								Trace.TraceInformation(@"{0,12:C}: {1,52:C} #: {2,2:00}/{3,2:00}", "TenderXID", oReader.GetString(0), nTenderType, nTenderNr);
 							}
 							catch(FormatException)
@@ -509,6 +513,7 @@ internal static class XID2MSS
 					oConnection.Close();
 				}
 			}
+			dictTenderXID2MSS = dict;
 		}
 
 		ushort nValue;
@@ -534,7 +539,7 @@ internal static class XID2MSS
 	{
 		if(dictCurrencyXID2MSS == null)
 		{
-			dictCurrencyXID2MSS = new Dictionary<string, ushort>();
+			Dictionary<string, ushort> dict = new Dictionary<string, ushort>();
 
 			using(SqlConnection oConnection = new SqlConnection(ConnectionString))
 			{
@@ -565,7 +570,7 @@ internal static class XID2MSS
 								// For example, "06/02" packs to 6 << 8 | 2, which is 0x0602 or
 								// 1538.
 								ushort nTypeNr = (ushort)((nCurrencyType << 8) | nCurrencyNr);
-								dictCurrencyXID2MSS.Add(oReader.GetString(0).Trim(), nTypeNr);
+								dict.Add(oReader.GetString(0).Trim(), nTypeNr);
 								Trace.TraceInformation(@"{0,12:C}: {1,52:C} #: {2,2:00}/{3,2:00}", "CurrencyXID", oReader.GetString(0), nCurrencyType, nCurrencyNr);
 							}
 							catch(FormatException)
@@ -602,6 +607,7 @@ internal static class XID2MSS
 					oConnection.Close();
 				}
 			}
+			dictCurrencyXID2MSS = dict;
 		}
 
 		ushort nValue;
@@ -621,7 +627,7 @@ internal static class XID2MSS
 	{
 		if(dictTaxXID2MSS == null)
 		{
-			dictTaxXID2MSS = new Dictionary<string, byte>();
+			Dictionary<string, byte> dict = new Dictionary<string, byte>();
 
 			using(SqlConnection oConnection = new SqlConnection(ConnectionString))
 			{
@@ -655,7 +661,7 @@ internal static class XID2MSS
 								// A tax code must fit in 0 to 255. Non-numeric codes, including an
 								// XID used as a fallback code, are skipped.
 								byte nNr = Convert.ToByte(oReader.GetString(1), NumberFormatInfo.InvariantInfo);
-								dictTaxXID2MSS.Add(oReader.GetString(0).Trim(), nNr);
+								dict.Add(oReader.GetString(0).Trim(), nNr);
 								Trace.TraceInformation(@"{0,12:C}: {1,52:C} #: {2,2:#0}", "TaxXID", oReader.GetString(0), nNr);
 							}
 							catch(FormatException)
@@ -692,6 +698,7 @@ internal static class XID2MSS
 					oConnection.Close();
 				}
 			}
+			dictTaxXID2MSS = dict;
 		}
 
 		return dictTaxXID2MSS.TryGetValue(TaxXID, out nBTW);
@@ -704,7 +711,7 @@ internal static class XID2MSS
 	{
 		if(dictTogTreeXID2MSS == null)
 		{
-			dictTogTreeXID2MSS = new Dictionary<string, ushort>();
+			Dictionary<string, ushort> dict = new Dictionary<string, ushort>();
 
 			using(SqlConnection oConnection = new SqlConnection(ConnectionString))
 			{
@@ -740,7 +747,7 @@ internal static class XID2MSS
 							{
 								// A turnover group must parse as 0 to 65535.
 								ushort nNr = Convert.ToUInt16(oReader.GetString(1), NumberFormatInfo.InvariantInfo);
-								dictTogTreeXID2MSS.Add(oReader.GetString(0).Trim(), nNr);
+								dict.Add(oReader.GetString(0).Trim(), nNr);
 								Trace.TraceInformation(@"{0,12:C}: {1,52:C} #: {2,4:###0}", "TogTreeXID", oReader.GetString(0), nNr);
 							}
 							catch(FormatException)
@@ -777,6 +784,7 @@ internal static class XID2MSS
 					oConnection.Close();
 				}
 			}
+			dictTogTreeXID2MSS = dict;
 		}
 
 		return dictTogTreeXID2MSS.TryGetValue(TogTreeXID, out nOzGrp);
@@ -789,7 +797,7 @@ internal static class XID2MSS
 	{
 		if(dictReasonXID2MSS == null)
 		{
-			dictReasonXID2MSS = new Dictionary<string, byte>();
+			Dictionary<string, byte> dict = new Dictionary<string, byte>();
 
 			using(SqlConnection oConnection = new SqlConnection(ConnectionString))
 			{
@@ -815,7 +823,7 @@ internal static class XID2MSS
 							{
 								// A reason code must fit in 0 to 255.
 								byte nNr = Convert.ToByte(oReader.GetString(1), NumberFormatInfo.InvariantInfo);
-								dictReasonXID2MSS.Add(oReader.GetString(0).Trim(), nNr);
+								dict.Add(oReader.GetString(0).Trim(), nNr);
 								Trace.TraceInformation(@"{0,12:C}: {1,52:C} #: {2,2:#0}", "ReasonXID", oReader.GetString(0), nNr);
 							}
 							catch(FormatException)
@@ -852,6 +860,7 @@ internal static class XID2MSS
 					oConnection.Close();
 				}
 			}
+			dictReasonXID2MSS = dict;
 		}
 
 		return dictReasonXID2MSS.TryGetValue(ReasonXID, out nReason);
@@ -868,7 +877,7 @@ internal static class XID2MSS
 	{
 		if(dictReasonXID2Desc == null)
 		{
-			dictReasonXID2Desc = new Dictionary<string, string>();
+			Dictionary<string, string> dict = new Dictionary<string, string>();
 
 			using(SqlConnection oConnection = new SqlConnection(ConnectionString))
 			{
@@ -898,7 +907,7 @@ internal static class XID2MSS
 						{
 							try
 							{
-								dictReasonXID2Desc.Add(oReader.GetString(0).Trim(), oReader.GetString(1).Trim());
+								dict.Add(oReader.GetString(0).Trim(), oReader.GetString(1).Trim());
 								Trace.TraceInformation(@"{0,12:C}: {1,52:C} $: {2}", "ReasonXID", oReader.GetString(0), oReader.GetString(1));
 							}
 							catch(ArgumentException)
@@ -933,6 +942,7 @@ internal static class XID2MSS
 					oConnection.Close();
 				}
 			}
+			dictReasonXID2Desc = dict;
 		}
 
 		// Unlike the code lookups, this maps to display text, so a miss leaves sReason null.
