@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -53,7 +54,7 @@ public class XML2MSSTests : IDisposable
             + string.Format(Tender, "TENDER-CASH", "20.00") + string.Format(Tender, "TENDER-CASH", "-5.50") + string.Format(Tender, "TENDER-DEBIT", "0.00")
             + string.Format(Total, "14.50")
             + "<Inventory StoreXID='STORE-0007'><InventoryBlock EntryDate='2026-12-13' OriginalBlockNr='17'><InventoryBlockSku AmtCounted='5' SkuNumberPrefered='A1234'/></InventoryBlock></Inventory>"
-            + "<Shipment TargetStoreXID='STORE-0012' SourceStoreXID='STORE-0007' ShipmentDate='2026-12-13' InternalNr='4711'><ShipmentRow SkuNumber='1234567' IsTrackable='F' AmtShipped='3'/></Shipment>");
+            + "<Shipment TargetStoreXID='STORE-0012' SourceStoreXID='STORE-0007' ShipmentDate='2026-12-13' InternalNr='4711'><ShipmentRow SkuNumber='1234567' IsTrackable='F' AmtShipped='3'/><ShipmentRow IsTrackable='F' SkuSerialXID='7654321' AmtShipped='1'/></Shipment>");
 
         // Header 21, sale 61, return 61, settlement 53, one non-cash tender 13, end 1.
         byte[] ab = File.ReadAllBytes(sJournal);
@@ -66,10 +67,11 @@ public class XML2MSSTests : IDisposable
         Assert.Equal(new[] { 1450, 2000, 550 }, new[] { Int(ab, 144), Int(ab, 148), Int(ab, 152) });
 
         string[] asLines = File.ReadAllText(Path.Combine(sDir, "K9100700", "DCINPUT.TXT")).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-        Assert.Equal(3, asLines.Length);
+        Assert.Equal(4, asLines.Length);
         Assert.StartsWith("C", asLines[0]);
         Assert.Equal("D0071312262901000001234000500000017", asLines[1]);
         Assert.Equal("M0071312262200001234567000301200004711", asLines[2]);
+        Assert.Equal("M0071312262200007654321000101200004711", asLines[3]);
     }
 
     [Fact]
@@ -99,6 +101,36 @@ public class XML2MSSTests : IDisposable
         Assert.Equal(-9900, Int(ab, inverted + 61 + 1));
         Assert.Equal("Bon 0041 geannuleerd", Encoding.ASCII.GetString(ab, inverted + 61 + 31, 20));
         Assert.Equal(-9900, Int(ab, inverted + 61 + 53 + 5));
+    }
+
+    [Fact]
+    public void PaidInOutWritesHeaderExpenseAndEndOnly()
+    {
+        byte[] ab = File.ReadAllBytes(Convert(string.Format(Transaction, 70, 1).Replace("'Sales'", "'PIOTrans' ClericalTransactionTypeId='1'")
+            + "<TransactionLineItem LineItemObjectTypeName='PIOItem' Key_LineItemNumber='1' ParentLineItemNumber='1' isItemVoid='F' IsOnApproval='F' isReturn='F' Qty='1' UnitAmt='30.00' ExtendedAmt='30.00'><ClericalLineItem ClericalLineItemTypeId='1' TaxPaidAmt='0.00'/></TransactionLineItem>"
+            + "<TransactionLineTender isVoided='F' ExternalTenderXID='TENDER-CASH' TenderAmt='30.00'><TransactionForeignTender ForeignCurrencyAmt='33.00'/></TransactionLineTender>"
+            + string.Format(Total, "30.00")));
+        Assert.Equal(21 + 45 + 1, ab.Length);
+        Assert.Equal("HUX", Encoding.ASCII.GetString(new[] { ab[0], ab[21], ab[66] }));
+    }
+
+    [Fact]
+    public void LookupThatFailedToLoadLoadsAgain()
+    {
+        FieldInfo fiConnection = typeof(XID2MSS).GetField("connectionString", BindingFlags.NonPublic | BindingFlags.Static);
+        typeof(XID2MSS).GetField("dictEmployeeXID2MSS", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        ushort nVerk;
+        fiConnection.SetValue(null, "Data Source=127.0.0.1,1;Initial Catalog=OSCdb;Integrated Security=SSPI;Connect Timeout=2");
+        try
+        {
+            Assert.Throws<SqlException>(() => XID2MSS.EmployeeXID2MSS("EMP-105", out nVerk));
+        }
+        finally
+        {
+            fiConnection.SetValue(null, null);
+        }
+        Assert.True(XID2MSS.EmployeeXID2MSS("EMP-105", out nVerk));
+        Assert.Equal(105, nVerk);
     }
 
     [Fact]

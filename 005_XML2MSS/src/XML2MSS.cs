@@ -1661,6 +1661,11 @@ class XML2MSS
             }
             break;
         case @"\Session\Transaction\TransactionLineTender\TransactionForeignTender":
+            // The parent tender of a paid-in/out transaction was skipped, so its foreign part is too.
+            if (m_jt.sTransactionObjectTypeName.Equals("PIOTrans", StringComparison.InvariantCulture))
+            {
+                break;
+            }
             // skip VoidTenders - they are entirely cancelled out by the 2 remaining tags - but without even a reason - so it becomes difficult to find the cause of errors later on
             if (m_dictAttributes[m_stackElement.Count - 2].TryGetValue("isVoided", out oIsVoided)
                 && oIsVoided.ToString().Equals("T", StringComparison.InvariantCultureIgnoreCase))
@@ -2072,9 +2077,13 @@ class XML2MSS
                 {
                     dcx0003.sPLU = Convert.ToString(oSRplu, CultureInfo.InvariantCulture);
                 }
+                else if (m_dictAttributes[m_stackElement.Count - 1].TryGetValue("SkuSerialXID", out oSRplu))
+                {
+                    dcx0003.sPLU = Convert.ToString(oSRplu, CultureInfo.InvariantCulture);
+                }
                 else
                 {
-                    throw new UserException(string.Format(format, "SkuNumber"));
+                    throw new UserException(string.Format(format, "SkuNumber&SkuSerialXID"));
                 }
             }
             else
