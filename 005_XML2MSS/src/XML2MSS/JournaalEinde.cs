@@ -21,9 +21,9 @@ using System;
 
             // Same time packing as the header.
             int nMilliseconds = this.je_eindt.Hours;
-            nMilliseconds = 24 * nMilliseconds + this.je_eindt.Minutes;
+            nMilliseconds = 60 * nMilliseconds + this.je_eindt.Minutes;
             nMilliseconds = 60 * nMilliseconds + this.je_eindt.Seconds;
-            nMilliseconds = 60 * nMilliseconds + this.je_eindt.Milliseconds / 10;
+            nMilliseconds = 100 * nMilliseconds + this.je_eindt.Milliseconds / 10;
 
             bw.Write(nMilliseconds);
             bw.Write(this.b);

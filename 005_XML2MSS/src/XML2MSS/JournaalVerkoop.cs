@@ -128,7 +128,7 @@ using System.Text;
     }
 
     /// <summary>
-    /// Header record, 35 bytes. Its store and register values choose the output file in
+    /// Header record 'H', 35 bytes. Its store and register values choose the output file in
     /// JournaalSequence.Write.
     /// </summary>
     internal class JournaalVerkoopHeader : JournaalMember {
@@ -161,10 +161,10 @@ using System.Text;
             bw.Write(this.jh_date.ToOADate());
 
             int nMilliseconds = this.jh_time.Hours;
-            nMilliseconds = 24 * nMilliseconds + this.jh_time.Minutes;
+            nMilliseconds = 60 * nMilliseconds + this.jh_time.Minutes;
             nMilliseconds = 60 * nMilliseconds + this.jh_time.Seconds;
             // The time is written as an int, with the milliseconds reduced to hundredths.
-            nMilliseconds = 60 * nMilliseconds + this.jh_time.Milliseconds / 10;
+            nMilliseconds = 100 * nMilliseconds + this.jh_time.Milliseconds / 10;
 
             bw.Write(nMilliseconds);
 
@@ -178,7 +178,7 @@ using System.Text;
 
         }
 
-        public override byte nPrefix { get { return (byte)'G'; } }
+        public override byte nPrefix { get { return (byte)'H'; } }
 
         public byte nFil {
             // The store number is narrowed to a byte, so values above 255 wrap.

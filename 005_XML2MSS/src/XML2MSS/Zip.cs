@@ -29,7 +29,9 @@ using System;
             return ZipUnmanaged.AddFile(this.nHandle, sFilePath);
         }
         public int Go(ref ZipUnmanaged.eZipError nErrorCode) {
-            return ZipUnmanaged.Zip(this.nHandle, ref nErrorCode);
+            int nResult = ZipUnmanaged.Zip(this.nHandle, ref nErrorCode);
+            GC.KeepAlive(this);
+            return nResult;
         }
 
         private UInt16 nHandle;
@@ -57,7 +59,9 @@ using System;
             UnzipUnmanaged.SetArchivePath(this.nHandle, sArchivePath);
         }
         public int Go(ref UnzipUnmanaged.eUnzipError nErrorCode) {
-            return UnzipUnmanaged.Unzip(this.nHandle, ref nErrorCode);
+            int nResult = UnzipUnmanaged.Unzip(this.nHandle, ref nErrorCode);
+            GC.KeepAlive(this);
+            return nResult;
         }
 
         private UInt16 nHandle;
