@@ -145,8 +145,9 @@ internal class JournaalHeader : JournaalMember
 		}
 		set
 		{
-			// Input longer than three code page 850 bytes is cut to three bytes; the array is not
-			// cleared first, so a shorter value leaves earlier bytes behind it.
+			// Input longer than three code page 850 bytes is cut to three bytes; the array is
+			// cleared first, so a shorter value leaves no earlier bytes behind it.
+			Array.Clear(this.jh_instval, 0, this.jh_instval.Length);
 			int byteCount = JournaalHeader.encMSS.GetByteCount(value);
 			if (byteCount > this.jh_instval.GetLength(0))
 			{

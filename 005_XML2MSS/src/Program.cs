@@ -236,9 +236,11 @@ internal sealed class Program
 				// Registration failures are ignored so the conversion still runs without
 				// administrator rights.
 				System.Environment.SetEnvironmentVariable("XML2MSS", assembly.Location, EnvironmentVariableTarget.Machine);
-				RegistryKey registryKey = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\App Paths\\XML2MSS.exe");
-				registryKey.SetValue("Path", Path.GetDirectoryName(assembly.Location), RegistryValueKind.String);
-				registryKey.SetValue(string.Empty, assembly.Location, RegistryValueKind.String);
+				using (RegistryKey registryKey = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\App Paths\\XML2MSS.exe"))
+				{
+					registryKey.SetValue("Path", Path.GetDirectoryName(assembly.Location), RegistryValueKind.String);
+					registryKey.SetValue(string.Empty, assembly.Location, RegistryValueKind.String);
+				}
 			}
 			catch (System.Exception)
 			{
@@ -327,15 +329,17 @@ internal sealed class Program
 						string sFilKassa = Path.GetExtension(Path.ChangeExtension(text, null)).Substring(1);
 						string text2 = string.Format("{0}\\K91{1}00\\MSExport.txt", Program.sMSSDC, sFilKassa);
 						Directory.CreateDirectory(Path.GetDirectoryName(text2));
-						FileStream fileStream = new FileStream(text, FileMode.Open, FileAccess.Read, FileShare.None);
-						FileStream fileStream2 = new FileStream(text2, FileMode.Append, FileAccess.Write, FileShare.None);
-						BinaryReader binaryReader = new BinaryReader(fileStream);
-						BinaryWriter binaryWriter = new BinaryWriter(fileStream2);
-						binaryWriter.Write(binaryReader.ReadBytes((int)fileInfo4.Length));
-						binaryWriter.Close();
-						binaryReader.Close();
-						fileStream2.Close();
-						fileStream.Close();
+						using (FileStream fileStream = new FileStream(text, FileMode.Open, FileAccess.Read, FileShare.None))
+						using (FileStream fileStream2 = new FileStream(text2, FileMode.Append, FileAccess.Write, FileShare.None))
+						{
+							BinaryReader binaryReader = new BinaryReader(fileStream);
+							BinaryWriter binaryWriter = new BinaryWriter(fileStream2);
+							binaryWriter.Write(binaryReader.ReadBytes((int)fileInfo4.Length));
+							binaryWriter.Close();
+							binaryReader.Close();
+							fileStream2.Close();
+							fileStream.Close();
+						}
 					}
 					Program.sCurrentFile = string.Empty;
 				}
