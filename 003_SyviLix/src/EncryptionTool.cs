@@ -378,9 +378,9 @@ namespace SyviLix
                 byte[] derivedKeyBytes = new byte[blocks * HASH_SIZE_IN_BYTES];
                 int derivedKeyByteWriteOffset = 0; //Where we are writing into the derived key buffer
                 /* Setting up HMAC-style buffers and Hashing Algorithms */
-                SHA256Managed sha256Laf = new SHA256Managed();
-                SHA256Managed sha256Lol = new SHA256Managed();
-                if (password.Length > BLOCK_SIZE_IN_BYTES) password = sha256Laf.ComputeHash(password);
+                SHA256Managed sha256Inner = new SHA256Managed();
+                SHA256Managed sha256Outer = new SHA256Managed();
+                if (password.Length > BLOCK_SIZE_IN_BYTES) password = sha256Inner.ComputeHash(password);
                 /* Pad the key to the block size */
                 byte[] passwordPadded = new byte[BLOCK_SIZE_IN_BYTES];
                 Array.Copy(password, 0, passwordPadded, 0, password.Length);
@@ -399,15 +399,15 @@ namespace SyviLix
                     for (int i = 0; i < iterations; ++i)
                     {
                         /* Compute inner hash */
-                        sha256Laf.Initialize();
-                        sha256Laf.TransformBlock(iBuffer, 0, BLOCK_SIZE_IN_BYTES, iBuffer, 0);
-                        sha256Laf.TransformFinalBlock(rvF, 0, rvF.Length);
-                        byte[] rvH = sha256Laf.Hash; //Inner hash result
+                        sha256Inner.Initialize();
+                        sha256Inner.TransformBlock(iBuffer, 0, BLOCK_SIZE_IN_BYTES, iBuffer, 0);
+                        sha256Inner.TransformFinalBlock(rvF, 0, rvF.Length);
+                        byte[] rvH = sha256Inner.Hash; //Inner hash result
                         /* Compute outer hash */
-                        sha256Lol.Initialize();
-                        sha256Lol.TransformBlock(oBuffer, 0, BLOCK_SIZE_IN_BYTES, oBuffer, 0);
-                        sha256Lol.TransformFinalBlock(rvH, 0, rvH.Length);
-                        rvF = sha256Lol.Hash;
+                        sha256Outer.Initialize();
+                        sha256Outer.TransformBlock(oBuffer, 0, BLOCK_SIZE_IN_BYTES, oBuffer, 0);
+                        sha256Outer.TransformFinalBlock(rvH, 0, rvH.Length);
+                        rvF = sha256Outer.Hash;
                         /* XOR this round's result into the derived key block */
                         _xorByteArray(rvF, 0, HASH_SIZE_IN_BYTES, derivedKeyBytes, derivedKeyByteWriteOffset);
                     }
@@ -439,8 +439,8 @@ namespace SyviLix
 
             private static void _xorByteArray(byte[] src, int srcOffset, int cb, byte[] dest, int destOffset)
             {
-                int oldSrcOffset = checked(srcOffset + cb);
-                while (srcOffset != oldSrcOffset)
+                int srcEndOffset = checked(srcOffset + cb);
+                while (srcOffset != srcEndOffset)
                 {
                     dest[destOffset] ^= src[srcOffset];
                     srcOffset++;
