@@ -36,12 +36,12 @@ namespace WcfServiceQuery
                     String sTimeAndVersion = NowTime.ToString("s", DateTimeFormatInfo.InvariantInfo) + NowTime.ToString(".fff") + " @" +
                         _ProcessName + ", ExeVer(" + _ModuleVersion + ") ==> ";
 
-                    using (StreamWriter jjs = new StreamWriter(sPathName, true))
+                    using (StreamWriter writer = new StreamWriter(sPathName, true))
                     {
 
-                        jjs.WriteLine((sTimeAndVersion + sMsg));
-                        jjs.Flush();
-                        jjs.Close();
+                        writer.WriteLine(sTimeAndVersion + sMsg);
+                        writer.Flush();
+                        writer.Close();
                     }
                 }
                 catch (IOException)
@@ -67,15 +67,15 @@ namespace WcfServiceQuery
             {
                 try
                 {
-                    using (StreamWriter jjs = new StreamWriter(sPathName, true))
+                    using (StreamWriter writer = new StreamWriter(sPathName, true))
                     {
                         DateTime NowTime = DateTime.Now;
                         String sTimeAndVersion = NowTime.ToString("s", DateTimeFormatInfo.InvariantInfo) + NowTime.ToString(".fff") + " @" +
                             _ProcessName + ", ExeVer(" + _ModuleVersion + ") ==> ";
 
-                        jjs.WriteLine((sTimeAndVersion + sMsg));
-                        jjs.Flush();
-                        jjs.Close();
+                        writer.WriteLine(sTimeAndVersion + sMsg);
+                        writer.Flush();
+                        writer.Close();
                     }
                 }
                 catch (IOException)
