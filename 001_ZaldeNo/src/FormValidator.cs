@@ -272,7 +272,6 @@ namespace ZaldeNo
 					int foutcount;
 					try
 					{
-						foutcount = 0;
 						foutcount = Convert.ToInt32(sMax);
 					}
 					catch (Exception)
