@@ -16,7 +16,7 @@ internal class JournaalRecord : JournaalMember
 
 		private byte[] ji_ident = new byte[30];
 
-		private byte ji_playboy;
+		private byte ji_status;
 
 		public string sIdent
 		{
@@ -50,8 +50,8 @@ internal class JournaalRecord : JournaalMember
 			{
 				bw.Write(this.nPrefix);
 				bw.Write(this.ji_ident);
-				bw.Write(this.ji_playboy);
-				// One zero byte pads the record after ji_playboy.
+				bw.Write(this.ji_status);
+				// One zero byte pads the record after ji_status.
 				bw.Write(new byte[1]);
 			}
 		}

@@ -414,13 +414,13 @@ class XML2MSS
                     case "TenderExchange":
                     case "SessionEnd":
                     case "TerminalClose":
-                        // The tolerance is 0.02, not half a cent. For example, a total of 10.00
-                        // with line items summing to 9.98 passes, while 9.97 throws.
-                        decimal half_cent = 2M / 100M;
+                        // The tolerance is 0.02. For example, a total of 10.00 with line items
+                        // summing to 9.98 passes, while 9.97 throws.
+                        decimal tolerance = 2M / 100M;
                         // Both the line items and the tenders must agree with the reported total.
                         // Otherwise the whole file aborts.
-                        if (Math.Abs(m_jt.ja.dTotaal - dBedrag) > half_cent
-                        || Math.Abs(m_jt.ja.dTotaal - dTotaal) > half_cent)
+                        if (Math.Abs(m_jt.ja.dTotaal - dBedrag) > tolerance
+                        || Math.Abs(m_jt.ja.dTotaal - dTotaal) > tolerance)
                         {
                             throw new UserException(string.Format(
                                     "Transaction {0,3:000}/{1,2:00} {2,4:0000} doesn't add up (TLI:{3,4:F2}/TT:{4,4:F2}/TLT:{5,4:F2})"
