@@ -19,7 +19,7 @@ internal class JournaalEinde : JournaalMember
 	{
 		get
 		{
-			return 88;
+			return (byte)'X';
 		}
 	}
 }

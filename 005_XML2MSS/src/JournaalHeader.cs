@@ -140,8 +140,7 @@ internal class JournaalHeader : JournaalMember
 		{
 			// Trailing NUL padding is trimmed so an unfilled field reads back as a shorter string.
 			string text = JournaalHeader.encUnicode.GetString(Encoding.Convert(JournaalHeader.encMSS, JournaalHeader.encUnicode, this.jh_instval));
-			char[] array = new char[1];
-			return text.TrimEnd(array);
+			return text.TrimEnd('\0');
 		}
 		set
 		{
@@ -184,7 +183,7 @@ internal class JournaalHeader : JournaalMember
 	{
 		get
 		{
-			return 72;
+			return (byte)'H';
 		}
 	}
 }

@@ -23,8 +23,7 @@ internal class JournaalRecord : JournaalMember
 			get
 			{
 				string text = JournaalRecord.JournaalIdentificatie.encUnicode.GetString(Encoding.Convert(JournaalRecord.JournaalIdentificatie.encMSS, JournaalRecord.JournaalIdentificatie.encUnicode, this.ji_ident));
-				char[] array = new char[1];
-				return text.TrimEnd(array);
+				return text.TrimEnd('\0');
 			}
 			set
 			{
@@ -60,7 +59,7 @@ internal class JournaalRecord : JournaalMember
 		{
 			get
 			{
-				return 73;
+				return (byte)'I';
 			}
 		}
 	}
@@ -179,8 +178,7 @@ internal class JournaalRecord : JournaalMember
 		get
 		{
 			string text = JournaalRecord.encUnicode.GetString(Encoding.Convert(JournaalRecord.encMSS, JournaalRecord.encUnicode, this.jr_plu));
-			char[] array = new char[1];
-			return text.TrimEnd(array);
+			return text.TrimEnd('\0');
 		}
 		set
 		{
@@ -206,8 +204,7 @@ internal class JournaalRecord : JournaalMember
 		get
 		{
 			string text = JournaalRecord.encUnicode.GetString(Encoding.Convert(JournaalRecord.encMSS, JournaalRecord.encUnicode, this.jr_opm));
-			char[] array = new char[1];
-			return text.TrimEnd(array);
+			return text.TrimEnd('\0');
 		}
 		set
 		{
@@ -364,8 +361,8 @@ internal class JournaalRecord : JournaalMember
 	}
 
 	/// <summary>
-	/// The type byte depends on both flags: normal 86, on approval 90, return 82, return on
-	/// approval 122.
+	/// The type byte depends on both flags: normal 'V', on approval 'Z', return 'R', return on
+	/// approval 'z'.
 	/// </summary>
 	public override byte nPrefix
 	{
@@ -375,17 +372,17 @@ internal class JournaalRecord : JournaalMember
 			{
 				if (!this.bIsOnApproval)
 				{
-					return 86;
+					return (byte)'V';
 				}
-				return 90;
+				return (byte)'Z';
 			}
 			else
 			{
 				if (!this.bIsOnApproval)
 				{
-					return 82;
+					return (byte)'R';
 				}
-				return 122;
+				return (byte)'z';
 			}
 		}
 	}

@@ -28,8 +28,7 @@ internal class JournaalUitgave : JournaalMember
 		get
 		{
 			string text = JournaalUitgave.encUnicode.GetString(Encoding.Convert(JournaalUitgave.encMSS, JournaalUitgave.encUnicode, this.ju_oms));
-			char[] array = new char[1];
-			return text.TrimEnd(array);
+			return text.TrimEnd('\0');
 		}
 		set
 		{
@@ -125,7 +124,7 @@ internal class JournaalUitgave : JournaalMember
 	{
 		get
 		{
-			return 85;
+			return (byte)'U';
 		}
 	}
 }
