@@ -14,41 +14,35 @@ internal class DCInputSequence
 		}
 		// One nullable checksum slot per store number; a slot stays null until a member of that
 		// store updates it.
-		uint?[] array = new uint?[250];
-		List<DCInputMember>.Enumerator enumerator = this.dm.GetEnumerator();
-		while (enumerator.MoveNext())
+		uint?[] aChecksum = new uint?[250];
+		foreach (DCInputMember current in this.dm)
 		{
-			DCInputMember current = enumerator.Current;
-			current.UpdateChecksum(ref array[(int)current.nFil]);
+			current.UpdateChecksum(ref aChecksum[current.nFil]);
 		}
 		// Each checksum record is inserted at the front, so it ends up ahead of every data record
 		// for its store.
-		for (byte b = 0; b < (byte)array.Length; b += 1)
+		for (byte b = 0; b < aChecksum.Length; b += 1)
 		{
-			if (array[(int)b].HasValue)
+			if (aChecksum[b].HasValue)
 			{
 				this.dm.Insert(0, new DCInputChecksum
 				{
 					nFil = b,
-					nChecksum = array[(int)b].Value
+					nChecksum = aChecksum[b].Value
 				});
 			}
 		}
-		byte? b2 = null;
+		byte? nFil = null;
 		FileStream fileStream = null;
 		BinaryWriter binaryWriter = null;
-		enumerator = this.dm.GetEnumerator();
-		while (enumerator.MoveNext())
+		foreach (DCInputMember current in this.dm)
 		{
-			DCInputMember current = enumerator.Current;
-			byte? b3 = b2;
-			int nFil = (int)current.nFil;
 			// A new file is opened only when the store number changes, so members of one store
 			// must be adjacent to share a file.
-			if (b3.GetValueOrDefault() != nFil || !b3.HasValue)
+			if (nFil != current.nFil)
 			{
-				b2 = new byte?(current.nFil);
-				string path = string.Format("{0}\\K91{1:D3}00\\DCINPUT.TXT", sPath, b2);
+				nFil = current.nFil;
+				string path = string.Format("{0}\\K91{1:D3}00\\DCINPUT.TXT", sPath, nFil);
 				if (binaryWriter != null)
 				{
 					binaryWriter.Close();

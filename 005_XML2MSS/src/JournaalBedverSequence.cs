@@ -19,14 +19,11 @@ internal class JournaalBedverSequence
 		FileStream fileStream = null;
 		try
 		{
-			List<JournaalMember>.Enumerator enumerator = this.jm.GetEnumerator();
-			while (enumerator.MoveNext())
+			foreach (JournaalMember current in this.jm)
 			{
-				JournaalMember current = enumerator.Current;
-				JournaalMember journaalMember;
-				if ((journaalMember = current) is JournaalHeader)
+				if (current is JournaalHeader)
 				{
-					JournaalHeader journaalHeader = (JournaalHeader)journaalMember;
+					JournaalHeader journaalHeader = (JournaalHeader)current;
 					// Receipt number 12345 at store 7, till 3 gives K1200703
 					// 00\MENODAT\BEDVER.0345 style: thousands in the folder, hundreds and the last
 					// two digits in the extension.
