@@ -105,21 +105,21 @@ internal sealed class Program
 
 	private static void PreAndPostProcess()
 	{
-		DirectoryInfo directoryInfo = new DirectoryInfo(Program.sEXDC);
-		DirectoryInfo directoryInfo2 = new DirectoryInfo(Program.sMSSDC);
+		DirectoryInfo diEXDC = new DirectoryInfo(Program.sEXDC);
+		DirectoryInfo diMSSDC = new DirectoryInfo(Program.sMSSDC);
 		// Unpacked store folders are only working copies and are rebuilt from archives on every
 		// run.
-		DirectoryInfo[] directories = directoryInfo2.GetDirectories(Program.gfK91fffkkk, SearchOption.TopDirectoryOnly);
+		DirectoryInfo[] directories = diMSSDC.GetDirectories(Program.gfK91fffkkk, SearchOption.TopDirectoryOnly);
 		for (int i = 0; i < directories.Length; i++)
 		{
-			DirectoryInfo directoryInfo3 = directories[i];
-			if (Program.rxK91fffkkk.IsMatch(directoryInfo3.Name))
+			DirectoryInfo diStore = directories[i];
+			if (Program.rxK91fffkkk.IsMatch(diStore.Name))
 			{
-				directoryInfo3.Delete(true);
+				diStore.Delete(true);
 			}
 		}
-		directoryInfo2.Refresh();
-		FileInfo[] files = directoryInfo2.GetFiles(Program.gfK91fffkk_wrk, SearchOption.TopDirectoryOnly);
+		diMSSDC.Refresh();
+		FileInfo[] files = diMSSDC.GetFiles(Program.gfK91fffkk_wrk, SearchOption.TopDirectoryOnly);
 		for (int i = 0; i < files.Length; i++)
 		{
 			FileInfo fileInfo = files[i];
@@ -128,97 +128,95 @@ internal sealed class Program
 				fileInfo.Delete();
 			}
 		}
-		directoryInfo2.Refresh();
-		FileInfo[] files2 = directoryInfo2.GetFiles(Program.gfK91fffkk_new, SearchOption.TopDirectoryOnly);
+		diMSSDC.Refresh();
+		FileInfo[] newArchives = diMSSDC.GetFiles(Program.gfK91fffkk_new, SearchOption.TopDirectoryOnly);
 		// Existing .new archives mean packing finished; the run is completed by discarding the
 		// .old copies and processed inputs and promoting .new to .zip.
-		if (files2.Length > 0)
+		if (newArchives.Length > 0)
 		{
-			FileInfo[] files3 = directoryInfo2.GetFiles(Program.gfK91fffkk_old, SearchOption.TopDirectoryOnly);
-			for (int i = 0; i < files3.Length; i++)
+			FileInfo[] oldArchives = diMSSDC.GetFiles(Program.gfK91fffkk_old, SearchOption.TopDirectoryOnly);
+			for (int i = 0; i < oldArchives.Length; i++)
 			{
-				FileInfo fileInfo2 = files3[i];
+				FileInfo fileInfo = oldArchives[i];
 				// Every .old must have its .new before any .old is deleted, or that store's data
 				// would be lost.
-				if (Program.rxK91fffkk_old.IsMatch(fileInfo2.Name) && !File.Exists(Path.ChangeExtension(fileInfo2.FullName, ".new")))
+				if (Program.rxK91fffkk_old.IsMatch(fileInfo.Name) && !File.Exists(Path.ChangeExtension(fileInfo.FullName, ".new")))
 				{
-					throw new UserException(string.Format("{0} not found", Path.ChangeExtension(fileInfo2.FullName, ".new")));
+					throw new UserException(string.Format("{0} not found", Path.ChangeExtension(fileInfo.FullName, ".new")));
 				}
 			}
-			FileInfo[] array = files3;
-			for (int i = 0; i < array.Length; i++)
+			for (int i = 0; i < oldArchives.Length; i++)
 			{
-				FileInfo fileInfo3 = array[i];
-				if (Program.rxK91fffkk_old.IsMatch(fileInfo3.Name))
+				FileInfo fileInfo = oldArchives[i];
+				if (Program.rxK91fffkk_old.IsMatch(fileInfo.Name))
 				{
-					fileInfo3.Delete();
+					fileInfo.Delete();
 				}
 			}
-			directoryInfo2.Refresh();
-			files = directoryInfo.GetFiles(Program.gfQUAROLIX2ExR2_X_prc, SearchOption.TopDirectoryOnly);
+			diMSSDC.Refresh();
+			files = diEXDC.GetFiles(Program.gfQUAROLIX2ExR2_X_prc, SearchOption.TopDirectoryOnly);
 			for (int i = 0; i < files.Length; i++)
 			{
-				FileInfo fileInfo4 = files[i];
-				if (Program.rxQUAROLIX2ExR2_X_prc.IsMatch(fileInfo4.Name))
+				FileInfo fileInfo = files[i];
+				if (Program.rxQUAROLIX2ExR2_X_prc.IsMatch(fileInfo.Name))
 				{
-					fileInfo4.Delete();
+					fileInfo.Delete();
 				}
 			}
-			directoryInfo.Refresh();
-			files = directoryInfo.GetFiles(Program.gfMSExport_X_prc, SearchOption.TopDirectoryOnly);
+			diEXDC.Refresh();
+			files = diEXDC.GetFiles(Program.gfMSExport_X_prc, SearchOption.TopDirectoryOnly);
 			for (int i = 0; i < files.Length; i++)
 			{
-				FileInfo fileInfo5 = files[i];
-				if (Program.rxMSExport_X_prc.IsMatch(fileInfo5.Name))
+				FileInfo fileInfo = files[i];
+				if (Program.rxMSExport_X_prc.IsMatch(fileInfo.Name))
 				{
-					fileInfo5.Delete();
+					fileInfo.Delete();
 				}
 			}
-			directoryInfo.Refresh();
-			FileInfo[] array2 = files2;
-			for (int i = 0; i < array2.Length; i++)
+			diEXDC.Refresh();
+			for (int i = 0; i < newArchives.Length; i++)
 			{
-				FileInfo fileInfo6 = array2[i];
-				if (Program.rxK91fffkk_new.IsMatch(fileInfo6.Name))
+				FileInfo fileInfo = newArchives[i];
+				if (Program.rxK91fffkk_new.IsMatch(fileInfo.Name))
 				{
-					fileInfo6.MoveTo(Path.ChangeExtension(fileInfo6.FullName, ".zip"));
+					fileInfo.MoveTo(Path.ChangeExtension(fileInfo.FullName, ".zip"));
 				}
 			}
-			directoryInfo2.Refresh();
+			diMSSDC.Refresh();
 			return;
 		}
 		// No .new archives means the run did not finish, so inputs marked .prc go back to their
 		// original extensions and .old archives back to .zip for a rerun.
-		FileInfo[] files4 = directoryInfo.GetFiles(Program.gfQUAROLIX2ExR2_X_prc, SearchOption.TopDirectoryOnly);
-		for (int i = 0; i < files4.Length; i++)
-		{
-			FileInfo fileInfo7 = files4[i];
-			if (Program.rxQUAROLIX2ExR2_X_prc.IsMatch(fileInfo7.Name))
-			{
-				fileInfo7.MoveTo(Path.ChangeExtension(fileInfo7.FullName, ".xml"));
-			}
-		}
-		directoryInfo.Refresh();
-		files = directoryInfo.GetFiles(Program.gfMSExport_X_prc, SearchOption.TopDirectoryOnly);
+		files = diEXDC.GetFiles(Program.gfQUAROLIX2ExR2_X_prc, SearchOption.TopDirectoryOnly);
 		for (int i = 0; i < files.Length; i++)
 		{
-			FileInfo fileInfo8 = files[i];
-			if (Program.rxMSExport_X_prc.IsMatch(fileInfo8.Name))
+			FileInfo fileInfo = files[i];
+			if (Program.rxQUAROLIX2ExR2_X_prc.IsMatch(fileInfo.Name))
 			{
-				fileInfo8.MoveTo(Path.ChangeExtension(fileInfo8.FullName, ".txt"));
+				fileInfo.MoveTo(Path.ChangeExtension(fileInfo.FullName, ".xml"));
 			}
 		}
-		directoryInfo.Refresh();
-		FileInfo[] files5 = directoryInfo2.GetFiles(Program.gfK91fffkk_old, SearchOption.TopDirectoryOnly);
-		for (int i = 0; i < files5.Length; i++)
+		diEXDC.Refresh();
+		files = diEXDC.GetFiles(Program.gfMSExport_X_prc, SearchOption.TopDirectoryOnly);
+		for (int i = 0; i < files.Length; i++)
 		{
-			FileInfo fileInfo9 = files5[i];
-			if (Program.rxK91fffkk_old.IsMatch(fileInfo9.Name))
+			FileInfo fileInfo = files[i];
+			if (Program.rxMSExport_X_prc.IsMatch(fileInfo.Name))
 			{
-				fileInfo9.MoveTo(Path.ChangeExtension(fileInfo9.FullName, ".zip"));
+				fileInfo.MoveTo(Path.ChangeExtension(fileInfo.FullName, ".txt"));
 			}
 		}
-		directoryInfo2.Refresh();
+		diEXDC.Refresh();
+		files = diMSSDC.GetFiles(Program.gfK91fffkk_old, SearchOption.TopDirectoryOnly);
+		for (int i = 0; i < files.Length; i++)
+		{
+			FileInfo fileInfo = files[i];
+			if (Program.rxK91fffkk_old.IsMatch(fileInfo.Name))
+			{
+				fileInfo.MoveTo(Path.ChangeExtension(fileInfo.FullName, ".zip"));
+			}
+		}
+		diMSSDC.Refresh();
 	}
 
 	public static int Main(string[] args)
@@ -247,54 +245,52 @@ internal sealed class Program
 			}
 			Program.PreAndPostProcess();
 			JournaalSequence journaalSequence = new JournaalSequence();
-			DCInputSequence dCInputSequence = new DCInputSequence();
-			XML2MSS xML2MSS = new XML2MSS(journaalSequence, dCInputSequence);
-			DirectoryInfo directoryInfo = new DirectoryInfo(Program.sEXDC);
-			DirectoryInfo directoryInfo2 = new DirectoryInfo(Program.sMSSDC);
-			FileInfo[] array = directoryInfo.GetFiles(Program.gfQUAROLIX2ExR2_X_xml, SearchOption.TopDirectoryOnly);
+			DCInputSequence dcInputSequence = new DCInputSequence();
+			XML2MSS xml2mss = new XML2MSS(journaalSequence, dcInputSequence);
+			DirectoryInfo diEXDC = new DirectoryInfo(Program.sEXDC);
+			DirectoryInfo diMSSDC = new DirectoryInfo(Program.sMSSDC);
+			FileInfo[] exports = diEXDC.GetFiles(Program.gfQUAROLIX2ExR2_X_xml, SearchOption.TopDirectoryOnly);
 			// Files are processed in name order so receipts are appended in time order.
-			Array.Sort<FileInfo>(array, new Comparison<FileInfo>(Program.CompareFileInfoByName));
-			FileInfo[] array2 = array;
-			for (int i = 0; i < array2.Length; i++)
+			Array.Sort<FileInfo>(exports, new Comparison<FileInfo>(Program.CompareFileInfoByName));
+			for (int i = 0; i < exports.Length; i++)
 			{
-				FileInfo fileInfo = array2[i];
+				FileInfo fileInfo = exports[i];
 				if (Program.rxQUAROLIX2ExR2_X_xml.IsMatch(fileInfo.Name))
 				{
 					Program.sCurrentFile = fileInfo.Name;
-					xML2MSS.Process(fileInfo.FullName);
+					xml2mss.Process(fileInfo.FullName);
 					Program.sCurrentFile = string.Empty;
 				}
 			}
-			directoryInfo.Refresh();
-			FileInfo[] files = directoryInfo2.GetFiles(Program.gfK91fffkk_zip, SearchOption.TopDirectoryOnly);
+			diEXDC.Refresh();
+			FileInfo[] files = diMSSDC.GetFiles(Program.gfK91fffkk_zip, SearchOption.TopDirectoryOnly);
 			for (int i = 0; i < files.Length; i++)
 			{
-				FileInfo fileInfo2 = files[i];
-				if (Program.rxK91fffkk_zip.IsMatch(fileInfo2.Name))
+				FileInfo fileInfo = files[i];
+				if (Program.rxK91fffkk_zip.IsMatch(fileInfo.Name))
 				{
 					// Archives are renamed to .old before unpacking so that recovery can tell old
 					// from repacked.
-					fileInfo2.MoveTo(Path.ChangeExtension(fileInfo2.FullName, ".old"));
+					fileInfo.MoveTo(Path.ChangeExtension(fileInfo.FullName, ".old"));
 				}
 			}
-			directoryInfo2.Refresh();
-			files = directoryInfo2.GetFiles(Program.gfK91fffkk_old, SearchOption.TopDirectoryOnly);
+			diMSSDC.Refresh();
+			files = diMSSDC.GetFiles(Program.gfK91fffkk_old, SearchOption.TopDirectoryOnly);
 			for (int i = 0; i < files.Length; i++)
 			{
-				FileInfo fileInfo3 = files[i];
-				if (Program.rxK91fffkk_old.IsMatch(fileInfo3.Name))
+				FileInfo fileInfo = files[i];
+				if (Program.rxK91fffkk_old.IsMatch(fileInfo.Name))
 				{
 					Unzip unzip = new Unzip();
-					bool flag = unzip.Init() != 0;
-					if (flag)
+					if (unzip.Init() != 0)
 					{
-						unzip.SetArchivePath(fileInfo3.FullName);
-						unzip.SetExtractFolder(Path.ChangeExtension(fileInfo3.FullName, null));
+						unzip.SetArchivePath(fileInfo.FullName);
+						unzip.SetExtractFolder(Path.ChangeExtension(fileInfo.FullName, null));
 						UnzipUnmanaged.eUnzipError eUnzipError = UnzipUnmanaged.eUnzipError.UNZ_OK;
 						unzip.Go(ref eUnzipError);
 						if (eUnzipError != UnzipUnmanaged.eUnzipError.UNZ_OK)
 						{
-							throw new UserException(string.Format("Unzip '{0}' reported error {1}", fileInfo3.FullName, eUnzipError.ToString()));
+							throw new UserException(string.Format("Unzip '{0}' reported error {1}", fileInfo.FullName, eUnzipError.ToString()));
 						}
 					}
 					else
@@ -303,70 +299,68 @@ internal sealed class Program
 					}
 				}
 			}
-			directoryInfo2.Refresh();
+			diMSSDC.Refresh();
 			// Journals and data input are written after unpacking so they land in, and append to,
 			// the extracted store folders.
 			journaalSequence.Write(Program.sMSSDC);
-			dCInputSequence.Write(Program.sMSSDC);
-			directoryInfo2.Refresh();
-			files = directoryInfo.GetFiles(Program.gfMSExport_X_txt, SearchOption.TopDirectoryOnly);
+			dcInputSequence.Write(Program.sMSSDC);
+			diMSSDC.Refresh();
+			files = diEXDC.GetFiles(Program.gfMSExport_X_txt, SearchOption.TopDirectoryOnly);
 			Array.Sort<FileInfo>(files, new Comparison<FileInfo>(Program.CompareFileInfoByName));
-			FileInfo[] array3 = files;
-			for (int i = 0; i < array3.Length; i++)
+			for (int i = 0; i < files.Length; i++)
 			{
-				FileInfo fileInfo4 = array3[i];
-				if (Program.rxMSExport_X_txt.IsMatch(fileInfo4.Name))
+				FileInfo fileInfo = files[i];
+				if (Program.rxMSExport_X_txt.IsMatch(fileInfo.Name))
 				{
-					Program.sCurrentFile = fileInfo4.Name;
-					string text = Path.ChangeExtension(fileInfo4.FullName, ".prc");
+					Program.sCurrentFile = fileInfo.Name;
+					string sPrcFile = Path.ChangeExtension(fileInfo.FullName, ".prc");
 					// The rename to .prc marks the file as consumed; recovery renames it back if
 					// the run fails before packing.
-					fileInfo4.MoveTo(text);
-					if (fileInfo4.Length > 0L)
+					fileInfo.MoveTo(sPrcFile);
+					if (fileInfo.Length > 0L)
 					{
 						// The three digits before .prc in the name become the store part of the
 						// folder, e.g. MSExport.20240101120000.007.prc gives K9100700.
-						string sFilKassa = Path.GetExtension(Path.ChangeExtension(text, null)).Substring(1);
-						string text2 = string.Format("{0}\\K91{1}00\\MSExport.txt", Program.sMSSDC, sFilKassa);
-						Directory.CreateDirectory(Path.GetDirectoryName(text2));
-						using (FileStream fileStream = new FileStream(text, FileMode.Open, FileAccess.Read, FileShare.None))
-						using (FileStream fileStream2 = new FileStream(text2, FileMode.Append, FileAccess.Write, FileShare.None))
+						string sFilKassa = Path.GetExtension(Path.ChangeExtension(sPrcFile, null)).Substring(1);
+						string sMSExportFile = string.Format("{0}\\K91{1}00\\MSExport.txt", Program.sMSSDC, sFilKassa);
+						Directory.CreateDirectory(Path.GetDirectoryName(sMSExportFile));
+						using (FileStream inputStream = new FileStream(sPrcFile, FileMode.Open, FileAccess.Read, FileShare.None))
+						using (FileStream outputStream = new FileStream(sMSExportFile, FileMode.Append, FileAccess.Write, FileShare.None))
 						{
-							BinaryReader binaryReader = new BinaryReader(fileStream);
-							BinaryWriter binaryWriter = new BinaryWriter(fileStream2);
-							binaryWriter.Write(binaryReader.ReadBytes((int)fileInfo4.Length));
+							BinaryReader binaryReader = new BinaryReader(inputStream);
+							BinaryWriter binaryWriter = new BinaryWriter(outputStream);
+							binaryWriter.Write(binaryReader.ReadBytes((int)fileInfo.Length));
 							binaryWriter.Close();
 							binaryReader.Close();
-							fileStream2.Close();
-							fileStream.Close();
+							outputStream.Close();
+							inputStream.Close();
 						}
 					}
 					Program.sCurrentFile = string.Empty;
 				}
 			}
-			directoryInfo.Refresh();
-			directoryInfo2.Refresh();
-			DirectoryInfo[] directories = directoryInfo2.GetDirectories(Program.gfK91fffkkk, SearchOption.TopDirectoryOnly);
+			diEXDC.Refresh();
+			diMSSDC.Refresh();
+			DirectoryInfo[] directories = diMSSDC.GetDirectories(Program.gfK91fffkkk, SearchOption.TopDirectoryOnly);
 			for (int i = 0; i < directories.Length; i++)
 			{
-				DirectoryInfo directoryInfo3 = directories[i];
-				if (Program.rxK91fffkkk.IsMatch(directoryInfo3.Name))
+				DirectoryInfo diStore = directories[i];
+				if (Program.rxK91fffkkk.IsMatch(diStore.Name))
 				{
 					Zip zip = new Zip();
-					bool flag = zip.Init() != 0;
-					if (flag)
+					if (zip.Init() != 0)
 					{
-						zip.SetRootFolder(directoryInfo3.FullName);
+						zip.SetRootFolder(diStore.FullName);
 						// Packing writes to .wrk first; an interrupted .wrk is deleted by recovery
 						// and never taken for a finished archive.
-						zip.SetArchivePath(directoryInfo3.FullName + ".wrk");
+						zip.SetArchivePath(diStore.FullName + ".wrk");
 						zip.SetCompressionLevel(9);
-						zip.AddFile(directoryInfo3.FullName + "\\*");
+						zip.AddFile(diStore.FullName + "\\*");
 						ZipUnmanaged.eZipError eZipError = ZipUnmanaged.eZipError.ZIP_OK;
 						zip.Go(ref eZipError);
 						if (eZipError != ZipUnmanaged.eZipError.ZIP_OK)
 						{
-							throw new UserException(string.Format("Zip '{0}' reported error {1}", directoryInfo3.FullName, eZipError.ToString()));
+							throw new UserException(string.Format("Zip '{0}' reported error {1}", diStore.FullName, eZipError.ToString()));
 						}
 					}
 					else
@@ -375,19 +369,19 @@ internal sealed class Program
 					}
 				}
 			}
-			directoryInfo2.Refresh();
-			files = directoryInfo2.GetFiles(Program.gfK91fffkk_wrk, SearchOption.TopDirectoryOnly);
+			diMSSDC.Refresh();
+			files = diMSSDC.GetFiles(Program.gfK91fffkk_wrk, SearchOption.TopDirectoryOnly);
 			for (int i = 0; i < files.Length; i++)
 			{
-				FileInfo fileInfo5 = files[i];
-				if (Program.rxK91fffkk_wrk.IsMatch(fileInfo5.Name))
+				FileInfo fileInfo = files[i];
+				if (Program.rxK91fffkk_wrk.IsMatch(fileInfo.Name))
 				{
 					// Renaming to .new marks packing as complete; the closing recovery turns .new
 					// into .zip.
-					fileInfo5.MoveTo(Path.ChangeExtension(fileInfo5.FullName, ".new"));
+					fileInfo.MoveTo(Path.ChangeExtension(fileInfo.FullName, ".new"));
 				}
 			}
-			directoryInfo2.Refresh();
+			diMSSDC.Refresh();
 			Program.PreAndPostProcess();
 			result = 0;
 		}
