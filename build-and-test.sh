@@ -12,7 +12,7 @@ dotnet build Parts.slnx
 # 005: the zip library's replacement beside XML2MSS.exe, the export schema where Process reads it.
 make -C stubs/ZipLib install
 mkdir -p /OSC/BIN
-cp 005_XML2MSS/QUAROLIX2ExR2.xsd /OSC/BIN/
+cp XML2MSS/QUAROLIX2ExR2.xsd /OSC/BIN/
 # The SQL Server stand-in serves OSCdb (schema and sample rows) on (local)\ACA for 004 and 005.
 mono stubs/SqlServerStandIn/bin/Debug/net48/SqlServerStandIn.exe db/OSCdb.sql db/OSCdb.sample.sql &
 STANDIN=$!

@@ -1,4 +1,4 @@
--- OSCdb: the tables, columns and stored procedures that 004_WcfServiceQuery and 005_XML2MSS use.
+-- OSCdb: the tables, columns and stored procedures that WcfServiceQuery and XML2MSS use.
 CREATE TABLE ScCurrency (CurrencyId int NOT NULL PRIMARY KEY, CurrencyIntlSymbol nvarchar(3));
 CREATE TABLE ScStore (StoreId int NOT NULL PRIMARY KEY, StoreCode nvarchar(10), StoreType char(1), StoreCurrencyId int);
 CREATE TABLE ScTerminal (TerminalId int NOT NULL PRIMARY KEY, StoreId int, TerminalNumber nvarchar(10), ServerName nvarchar(50), IsDeleted char(1));

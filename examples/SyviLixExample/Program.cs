@@ -1,7 +1,7 @@
 using System;
 using SyviLix;
 
-// Runs 003_SyviLix's jobs on the text and password given: SyviLixExample "text" "password" [salt]
+// Runs SyviLix's jobs on the text and password given: SyviLixExample "text" "password" [salt]
 // SignText, VerifyText, SignParameters and VerifyParameters need the owner's RSA key material
 // and are not called here.
 internal static class Program

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.ServiceModel;
 using LanteTor;
 
-// Calls a vault through 002_LanteTor's contract IServiceVault1:
+// Calls a vault through LanteTor's contract IServiceVault1:
 // VaultExample [address] [barcode] [amount], address by default http://127.0.0.1:8731/Vault.
 internal static class Program
 {

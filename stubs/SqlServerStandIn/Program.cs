@@ -1,5 +1,5 @@
 // Stand-in for SQL Server (which cannot be had on these machines) serving the OSCdb database to
-// 004_WcfServiceQuery and 005_XML2MSS through their own System.Data.SqlClient code. It answers
+// WcfServiceQuery and XML2MSS through their own System.Data.SqlClient code. It answers
 // SQL Server Resolution Protocol requests for instance ACA on UDP 127.0.0.1:1434, speaks TDS on
 // 127.0.0.1 (PRELOGIN without encryption, LOGIN7 with SQL or integrated NTLM sign-in, which it
 // accepts without checking: it stands in for the sign-in too), and hands the SQL to SQLite.

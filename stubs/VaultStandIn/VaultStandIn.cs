@@ -1,5 +1,5 @@
 // Stand-in for the remote vault service (an outside server that cannot be had here). It serves
-// 002_LanteTor's contract IServiceVault1 over BasicHttpBinding with in-memory bookkeeping of vault
+// LanteTor's contract IServiceVault1 over BasicHttpBinding with in-memory bookkeeping of vault
 // items by bar code and merit points per client. Signatures are not checked: the owner's key
 // material is hidden. Start: mono VaultStandIn.exe [http://127.0.0.1:8731/Vault]
 using System;

@@ -1,6 +1,6 @@
 /*
  * Replacement for the native Windows zip library LORROLIOZipLib.dll (which cannot be had here),
- * with the entry points that 005_XML2MSS calls. Their decorated export names hold '@', which ELF
+ * with the entry points that XML2MSS calls. Their decorated export names hold '@', which ELF
  * linkers read as symbol versions, so XML2MSS.exe.config beside this file maps each DllImport
  * entry name to the plain one here (Mono's dllmap). Zipping and unzipping are handed on to libzip.
  * Paths come as the program passes them, backslashes included, and are mapped to '/' here.
