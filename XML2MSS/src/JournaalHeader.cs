@@ -77,7 +77,7 @@ internal class JournaalHeader : JournaalMember
 		{
 			// The stored day count is a ushort, so dates before dtMin or more than 65535 days
 			// after it do not round-trip.
-			return JournaalHeader.dtMin + new System.TimeSpan((int)this.jh_datum, 0, 0, 0);
+			return JournaalHeader.dtMin + new System.TimeSpan(this.jh_datum, 0, 0, 0);
 		}
 		set
 		{
@@ -89,7 +89,7 @@ internal class JournaalHeader : JournaalMember
 	{
 		get
 		{
-			return this.dtDatum + new System.TimeSpan(0, (int)this.jh_tijd, 0);
+			return this.dtDatum + new System.TimeSpan(0, this.jh_tijd, 0);
 		}
 		set
 		{
